@@ -52,7 +52,7 @@ namespace WorkerPresets
         private void OnDestroy()
         {
             CityManager.OnBuildingRemoved -= Removed;
-            patches?.UnpatchSelf();
+            patches?.UnpatchAll(patches.Id);
             // A null Book turns off the launcher postfix and the removal handler.
             Book = null;
         }
