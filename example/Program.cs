@@ -60,7 +60,15 @@ namespace Example
         {
             screen.Clear();
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            string refused = words.Length == 0 ? "Unknown command: " + line : Run(words[0], words.Skip(1).ToArray(), string.Join(" ", words.Skip(1)));
+            string refused;
+            try
+            {
+                refused = words.Length == 0 ? "Unknown command: " + line : Run(words[0], words.Skip(1).ToArray(), string.Join(" ", words.Skip(1)));
+            }
+            catch (FormatException)
+            {
+                refused = "Not a number in: " + line.Trim();
+            }
             if (refused != null)
             {
                 return refused + "\n";

@@ -202,6 +202,11 @@ namespace WorkerPresets.Tests
             selected.GetComponent<PresetFocus>().OnSubmit(new BaseEventData(EventSystem.current));
             Assert.True(selected.transform.Find("Focus outline").gameObject.activeSelf);
             Assert.Contains("[Layout 1 | [IconWorkerBig] | Empty] (selected)\n", Do("frame"));
+
+            // Directional navigation puts the keyboard in charge: its selection wins over the pointer.
+            GameObject add = selected.transform.parent.parent.Find("Picker actions/Add layout").gameObject;
+            EventSystem.current.SetSelectedGameObject(add, new AxisEventData(EventSystem.current));
+            Assert.Contains("[Back to jobs]\n  [Add layout] (selected) (outline)\n", Do("frame"));
         }
     }
 }
