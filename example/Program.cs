@@ -109,7 +109,7 @@ namespace Example
                     overlay?.Open(true, "");
                     return overlay == null ? "No building \"" + rest + "\"." : null;
                 case "click":
-                    Button button = Visible<Button>().FirstOrDefault(b => Label(b) == rest || b.name == rest);
+                    Button button = Shown(rest);
                     if (button == null)
                     {
                         return "No button \"" + rest + "\" on screen.";
@@ -125,7 +125,7 @@ namespace Example
                     field.text = rest;
                     return null;
                 case "hover":
-                    Button target = Visible<Button>().FirstOrDefault(b => Label(b) == rest || b.name == rest);
+                    Button target = Shown(rest);
                     if (target == null)
                     {
                         return "No button \"" + rest + "\" on screen.";
@@ -250,6 +250,9 @@ namespace Example
             OverlayManager overlays = OverlayManager.Instance;
             return overlays.IsOpen() ? overlays.GetOverlaySelection().GetComponentsInChildren<T>() : Enumerable.Empty<T>();
         }
+
+        // A visible button by its label, or by its object's name (the compact launcher reads "Presets").
+        private static Button Shown(string label) => Visible<Button>().FirstOrDefault(b => Label(b) == label || b.name == label);
 
         private static string Label(Button button) => Plain(button.GetComponentInChildren<TextMeshProUGUI>()?.text ?? "");
 
