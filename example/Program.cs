@@ -132,6 +132,27 @@ namespace Example
                     }
                     Hover(target);
                     return null;
+                case "select":
+                    Button chosen = Shown(rest);
+                    if (chosen == null)
+                    {
+                        return "No button \"" + rest + "\" on screen.";
+                    }
+                    // As the arrow keys or the stick move it: directional navigation sends an axis event.
+                    EventSystem.current.SetSelectedGameObject(chosen.gameObject, new AxisEventData(EventSystem.current));
+                    return null;
+                case "submit":
+                    GameObject selected = EventSystem.current.currentSelectedGameObject;
+                    if (selected == null)
+                    {
+                        return "Nothing is selected.";
+                    }
+                    // As Enter or the confirm button: every submit handler on the selected object, the button's and the outline's.
+                    foreach (ISubmitHandler handler in selected.GetComponents<ISubmitHandler>())
+                    {
+                        handler.OnSubmit(new BaseEventData(EventSystem.current));
+                    }
+                    return null;
                 case "gamepad" when words.Length == 1:
                     GamepadManager.Instance.GamepadInUse = words[0] == "on";
                     return null;
@@ -181,7 +202,7 @@ namespace Example
         private const string Help = "Commands:\n"
             + "  build KIND PREFAB X Y [max=N] [amount=N] [crew=N] [working=N] [TITLE]   KIND: worker, carrier, individual, upgrade, elves, vein, water, outpost, camp\n"
             + "  workers WORKERS CARRIERS | open TITLE | demolish TITLE\n"
-            + "  click LABEL | type TEXT | hover LABEL | gamepad on|off | back | pause on|off\n"
+            + "  click LABEL | type TEXT | hover LABEL | select LABEL | submit | gamepad on|off | back | pause on|off\n"
             + "  save | load | tavern save | tavern load | screen WIDTH HEIGHT [SCALE] | frame | unload | quit";
 
         private static void Build(string[] words)

@@ -5,6 +5,7 @@ using SuperFantasyKingdom;
 using SuperFantasyKingdom.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 namespace WorkerPresets.Tests
@@ -197,16 +198,19 @@ namespace WorkerPresets.Tests
             OpenPanel();
             Assert.Contains("[Add layout] (outline)", Do("hover Add layout"));
             Assert.Contains("[Layout 1 | [IconWorkerBig] | Empty] (selected) (outline)", Do("hover Back to jobs", "gamepad on"));
-            Do("gamepad off");
-            GameObject selected = EventSystem.current.currentSelectedGameObject;
-            selected.GetComponent<PresetFocus>().OnSubmit(new BaseEventData(EventSystem.current));
-            Assert.True(selected.transform.Find("Focus outline").gameObject.activeSelf);
-            Assert.Contains("[Layout 1 | [IconWorkerBig] | Empty] (selected)\n", Do("frame"));
 
             // Directional navigation puts the keyboard in charge: its selection wins over the pointer.
-            GameObject add = selected.transform.parent.parent.Find("Picker actions/Add layout").gameObject;
-            EventSystem.current.SetSelectedGameObject(add, new AxisEventData(EventSystem.current));
-            Assert.Contains("[Back to jobs]\n  [Add layout] (selected) (outline)\n", Do("frame"));
+            Assert.Contains("[Back to jobs]\n  [Add layout] (selected) (outline)\n", Do("gamepad off", "select Add layout"));
+
+            // A submit presses the button and outlines it for its fade time, at least 0.1 s. A command's frame
+            // is 0.125 s, so the outline shows on the next screen only for a button that fades slower.
+            Assert.Contains("[Choose name] (selected)\n", Do("submit", "click Rename"));
+            Button cycle = EventSystem.current.currentSelectedGameObject.GetComponent<Button>();
+            ColorBlock slow = cycle.colors;
+            slow.fadeDuration = .2f;
+            cycle.colors = slow;
+            Assert.Contains("input: Harvest\n  [Choose name] (selected) (outline)\n", Do("submit"));
+            Assert.Contains("[Choose name] (selected)\n", Do("frame"));
         }
     }
 }
