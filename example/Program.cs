@@ -109,13 +109,7 @@ namespace Example
                     overlay?.Open(true, "");
                     return overlay == null ? "No building \"" + rest + "\"." : null;
                 case "click":
-                    Button button = Shown(rest);
-                    if (button == null)
-                    {
-                        return "No button \"" + rest + "\" on screen.";
-                    }
-                    button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-                    return null;
+                    return OnShown(rest, button => button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }));
                 case "type":
                     TMP_InputField field = Visible<TMP_InputField>().FirstOrDefault();
                     if (field == null)
@@ -125,22 +119,10 @@ namespace Example
                     field.text = rest;
                     return null;
                 case "hover":
-                    Button target = Shown(rest);
-                    if (target == null)
-                    {
-                        return "No button \"" + rest + "\" on screen.";
-                    }
-                    Hover(target);
-                    return null;
+                    return OnShown(rest, Hover);
                 case "select":
-                    Button chosen = Shown(rest);
-                    if (chosen == null)
-                    {
-                        return "No button \"" + rest + "\" on screen.";
-                    }
                     // As the arrow keys or the stick move it: directional navigation sends an axis event.
-                    EventSystem.current.SetSelectedGameObject(chosen.gameObject, new AxisEventData(EventSystem.current));
-                    return null;
+                    return OnShown(rest, button => EventSystem.current.SetSelectedGameObject(button.gameObject, new AxisEventData(EventSystem.current)));
                 case "submit":
                     GameObject selected = EventSystem.current.currentSelectedGameObject;
                     if (selected == null)
@@ -257,12 +239,9 @@ namespace Example
                 }
             }
             hovered = button;
-            if (button != null)
+            foreach (IPointerEnterHandler handler in button.GetComponents<IPointerEnterHandler>())
             {
-                foreach (IPointerEnterHandler handler in button.GetComponents<IPointerEnterHandler>())
-                {
-                    handler.OnPointerEnter(pointer);
-                }
+                handler.OnPointerEnter(pointer);
             }
         }
 
@@ -270,6 +249,18 @@ namespace Example
         {
             OverlayManager overlays = OverlayManager.Instance;
             return overlays.IsOpen() ? overlays.GetOverlaySelection().GetComponentsInChildren<T>() : Enumerable.Empty<T>();
+        }
+
+        // Runs the input on a visible button, or says there is none.
+        private static string OnShown(string label, Action<Button> input)
+        {
+            Button button = Shown(label);
+            if (button == null)
+            {
+                return "No button \"" + label + "\" on screen.";
+            }
+            input(button);
+            return null;
         }
 
         // A visible button by its label, or by its object's name (the compact launcher reads "Presets").
