@@ -121,6 +121,8 @@ internal static class SaveHooks
         {
             // With no checkpoint, Reset gets null.
             Plugin.Reset(___m_GameData != null && Checkpoints.TryGetValue(___m_GameData, out var book) ? book : null);
+            // The fresh book of a new run becomes its data's checkpoint too, so tavern saves carry its layouts.
+            if (___m_GameData != null) Checkpoints.AddOrUpdate(___m_GameData, Plugin.Book);
         }
     }
 

@@ -177,6 +177,11 @@ namespace WorkerPresets.Tests
             Do("tavern load");
             Assert.Equal("Layout 1", Plugin.Book.Slots[0].Name);
             Assert.Single(Plugin.Book.Slots[0].Entries);
+
+            // A new run, with no save to load from, gets its layouts into the tavern checkpoint too.
+            File.Delete(Path.Combine(Saves, "run.json"));
+            Do("load", "open Farm", "click Worker Presets", "click Layout 2", "click Save current staffing", "tavern save", "tavern load");
+            Assert.Single(Plugin.Book.Slots[1].Entries);
         }
 
         [Fact]
