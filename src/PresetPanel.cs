@@ -55,10 +55,9 @@ namespace WorkerPresets
         internal static Button Button(Transform parent, string title, Action action)
         {
             GameObject resource = Resources.Load<GameObject>("UI/OverlayElementButton");
-            Navigation navigation;
-            Button button = UnityEngine.Object.Instantiate(((Component)resource.transform.Find("Button")).GetComponent<Button>(), parent, false);
+            Button button = UnityEngine.Object.Instantiate(resource.transform.Find("Button").GetComponent<Button>(), parent, false);
             button.name = title;
-            TextMeshProUGUI label = ((Component)button).GetComponentInChildren<TextMeshProUGUI>(true);
+            TextMeshProUGUI label = button.GetComponentInChildren<TextMeshProUGUI>(true);
             label.text = title;
             // Give the normal selected-button outset room without changing the visible panel.
             label.rectTransform.anchorMin = Vector2.zero;
@@ -74,7 +73,7 @@ namespace WorkerPresets
             // A fresh event drops any listeners the stock button carried, so only action runs.
             button.onClick = new Button.ButtonClickedEvent();
             button.onClick.AddListener(() => action());
-            navigation = button.navigation;
+            Navigation navigation = button.navigation;
             navigation.mode = Navigation.Mode.Automatic;
             button.navigation = navigation;
             button.gameObject.SetActive(true);
@@ -84,7 +83,7 @@ namespace WorkerPresets
         internal static Button AddLauncher(Transform panel, RectTransform workerRow, BuildingCity source)
         {
             Button button = WithNativeFocus(Button(panel, "Worker Presets", () => Open(source)));
-            TextMeshProUGUI jobs = ((Component)workerRow.Find("Jobs"))?.GetComponent<TextMeshProUGUI>();
+            TextMeshProUGUI jobs = workerRow.Find("Jobs")?.GetComponent<TextMeshProUGUI>();
             if (jobs != null)
             {
                 float padding = 16f + 16f;
@@ -346,7 +345,7 @@ namespace WorkerPresets
                 }
             }
             TextMeshProUGUI newText = button.GetComponentInChildren<TextMeshProUGUI>();
-            TMP_Text oldText = ((Component)template)?.transform.Find("Text")?.GetComponent<TMP_Text>();
+            TMP_Text oldText = template?.transform.Find("Text")?.GetComponent<TMP_Text>();
             if (oldText != null) { newText.font = oldText.font; newText.fontSharedMaterial = oldText.fontSharedMaterial; newText.color = oldText.color; }
             newText.alignment = TextAlignmentOptions.Center;
             newText.fontSizeMin = 14f;
@@ -403,14 +402,14 @@ namespace WorkerPresets
         {
             Clear("Worker Presets", Jobs);
             if (message != null) { Text(message); }
-            int count = book.Slots.Length, pageCount;
+            int count = book.Slots.Length;
             Button first = null;
             if (count == 0) { Text("No layouts yet."); }
             else
             {
                 // Rounds up, so 5 layouts give 3 pages. A requested page past the end is clamped
                 // to the last page. Without a request, the page holding index is shown.
-                pageCount = (count - 1) / LayoutsPerPage + 1;
+                int pageCount = (count - 1) / LayoutsPerPage + 1;
                 int page = Math.Min(requestedPage ?? index / LayoutsPerPage, pageCount - 1), left = page * LayoutsPerPage;
                 Transform row = ButtonRow("Layout slots", 12);
                 first = SlotButton(row, left);
@@ -452,7 +451,7 @@ namespace WorkerPresets
             UIBuildingOverlay host = source != null ? source.GetComponent<UIBuildingOverlay>() : null;
             if (host == null) { OverlayManager.Instance.Cancel(true); return; }
             host.Open(true, "");
-            Button option = ((Component)OverlayManager.Instance.GetOverlaySelection()).GetComponentsInChildren<Button>().FirstOrDefault(b => b.name == "Worker Presets");
+            Button option = OverlayManager.Instance.GetOverlaySelection().GetComponentsInChildren<Button>().FirstOrDefault(b => b.name == "Worker Presets");
             if (option != null) { GamepadManager.Instance.SetGameObjectToSelect(option.gameObject, true); }
         }
 
@@ -600,8 +599,7 @@ namespace WorkerPresets
             Button nextFocus = null;
             if (pages > 1)
             {
-                var buttons = PageButtons(page, pages, target => ShowPreview(plan, target, null, Math.Sign(target - page)));
-                Button previous = buttons.Item1, next = buttons.Item2;
+                (Button previous, Button next) = PageButtons(page, pages, target => ShowPreview(plan, target, null, Math.Sign(target - page)));
                 // Focus stays on the paging button in the direction just used. If that button is
                 // now disabled at the end of the range, focus moves to the other one.
                 if (pageDirection != 0) { nextFocus = next.interactable && (pageDirection > 0 || !previous.interactable) ? next : previous; }
@@ -673,12 +671,11 @@ namespace WorkerPresets
         {
             GameObject row = new GameObject("Staffing row", typeof(RectTransform), typeof(LayoutElement), typeof(Image));
             row.transform.SetParent(transform, false);
-            bool header_ = header;
             LayoutElement size = row.GetComponent<LayoutElement>();
-            size.preferredHeight = size.minHeight = header_ ? 30 : string.IsNullOrEmpty(detail) ? 34 : 54;
+            size.preferredHeight = size.minHeight = header ? 30 : string.IsNullOrEmpty(detail) ? 34 : 54;
             Image background = row.GetComponent<Image>();
             background.raycastTarget = false;
-            background.color = header_ ? new Color32(62, 35, 68, 255) : new Color32(91, 54, 99, 255);
+            background.color = header ? new Color32(62, 35, 68, 255) : new Color32(91, 54, 99, 255);
             if (changes)
             {
                 GameObject markerObject = new GameObject("Changed assignment", typeof(RectTransform), typeof(Image));
@@ -712,10 +709,10 @@ namespace WorkerPresets
                 label.text = value;
                 label.alignment = alignment;
                 label.enableAutoSizing = true;
-                label.fontSizeMax = header_ ? 26 : 30;
+                label.fontSizeMax = header ? 26 : 30;
                 label.fontSizeMin = 15f;
                 label.enableWordWrapping = true;
-                label.color = header_ || accent ? Gold : new Color32(255, 255, 255, 255);
+                label.color = header || accent ? Gold : new Color32(255, 255, 255, 255);
                 label.raycastTarget = false;
             }
         }
