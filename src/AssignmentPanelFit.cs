@@ -138,11 +138,11 @@ namespace WorkerPresets
             // this point with the current shift removed.
             float anchor = RectTransformUtility.WorldToScreenPoint(camera, frame.position).y;
             float flush = anchor - shift * unit;
-            float unused = flush + (top.yMax - anchor) * target / factor;
+            float high = flush + (top.yMax - anchor) * target / factor;
             float low = flush + (panelBounds.yMin - anchor) * target / factor;
             // Stays 0 while the scaled panel fits. Otherwise it moves by the least amount that
             // keeps the panel within the edges.
-            float wanted = Mathf.Clamp(0f, bottomEdge - low, topEdge - unused) / unit;
+            float wanted = Mathf.Clamp(0f, bottomEdge - low, topEdge - high) / unit;
             // This dead band stops sub-pixel jitter from re-laying out the panel on every check.
             if (Mathf.Abs(target - factor) < 0.001f && Mathf.Abs(wanted - shift) < 0.25f)
             {

@@ -117,12 +117,12 @@ namespace WorkerPresets
         {
             // ChangeAmount needs a row view to act on. The copy stays inactive and is destroyed
             // even if a row throws.
-            GameObject prefab = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("UI/OverlayElementWorker"));
+            GameObject copy = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("UI/OverlayElementWorker"));
             try
             {
-                prefab.SetActive(false);
+                copy.SetActive(false);
                 UIBuildingOverlayElementWorker row = new UIBuildingOverlayElementWorker();
-                RowView(row) = prefab.transform;
+                RowView(row) = copy.transform;
                 foreach (Change change in plan.InApplyOrder())
                 {
                     // Only rows with a Building reach here, and those come from Sites, so the key
@@ -136,7 +136,7 @@ namespace WorkerPresets
             }
             finally
             {
-                UnityEngine.Object.Destroy(prefab);
+                UnityEngine.Object.Destroy(copy);
             }
         }
 

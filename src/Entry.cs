@@ -142,10 +142,10 @@ namespace WorkerPresets
                 {
                     return Building.BuildingName;
                 }
-                string appendix = Saved.Title;
+                string title = Saved.Title;
                 // Strips the trailing position, so "Farm (1.5, 2)" becomes "Farm".
-                int cut = appendix.LastIndexOf(" (", StringComparison.Ordinal);
-                return cut > 0 && appendix.EndsWith(")") ? appendix.Substring(0, cut) : appendix;
+                int cut = title.LastIndexOf(" (", StringComparison.Ordinal);
+                return cut > 0 && title.EndsWith(")") ? title.Substring(0, cut) : title;
             }
         }
 

@@ -302,10 +302,10 @@ namespace WorkerPresets {
             var skipped = plan.Rows.Count(row => row.Building == null);
             if (message != null) Text(message);
             Text(changes == 0 ? "No assignments to change" : Count(changes, "building") + " will change" + (skipped > 0 ? "  |  " + skipped + " skipped" : ""));
-            var short_ = new List<string>();
-            if (plan.WorkersShort > 0) short_.Add(Count(plan.WorkersShort, "worker"));
-            if (plan.CarriersShort > 0) short_.Add(Count(plan.CarriersShort, "carrier"));
-            if (short_.Count > 0) Text("<color=#FFE295><sprite name=IconWorking> Short " + string.Join(" and ", short_) + "</color>");
+            var shortages = new List<string>();
+            if (plan.WorkersShort > 0) shortages.Add(Count(plan.WorkersShort, "worker"));
+            if (plan.CarriersShort > 0) shortages.Add(Count(plan.CarriersShort, "carrier"));
+            if (shortages.Count > 0) Text("<color=#FFE295><sprite name=IconWorking> Short " + string.Join(" and ", shortages) + "</color>");
 
             // Changed and skipped rows come first. OrderByDescending is stable, so plan order is
             // kept within each group.

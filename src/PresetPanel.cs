@@ -124,9 +124,9 @@ namespace WorkerPresets
             layout.childForceExpandHeight = false;
             layout.spacing = 5f;
             layout.padding = new RectOffset(5, 5, 7, 0);
-            PresetPanel value = panel.AddComponent<PresetPanel>();
-            value.source = source;
-            value.book = Plugin.Book;
+            PresetPanel presets = panel.AddComponent<PresetPanel>();
+            presets.source = source;
+            presets.book = Plugin.Book;
         }
 
         private void Start()
@@ -237,11 +237,11 @@ namespace WorkerPresets
         {
             // The selected sprite is made the normal sprite so selection doesn't swap the art. The
             // former selected sprite is handed to PresetFocus instead.
-            SpriteState colors = button.spriteState;
-            Sprite red = colors.selectedSprite;
-            colors.selectedSprite = button.image.sprite;
-            button.spriteState = colors;
-            button.gameObject.AddComponent<PresetFocus>().Draw(red);
+            SpriteState sprites = button.spriteState;
+            Sprite frame = sprites.selectedSprite;
+            sprites.selectedSprite = button.image.sprite;
+            button.spriteState = sprites;
+            button.gameObject.AddComponent<PresetFocus>().Draw(frame);
             return button;
         }
 
@@ -318,22 +318,22 @@ namespace WorkerPresets
                 {
                     Image image = button.image;
                     image.overrideSprite = null;
-                    SpriteState pressed = template.spriteState;
-                    Sprite previous = pressed.selectedSprite;
-                    Sprite active = pressed.highlightedSprite;
-                    image.sprite = active != null ? active : shape.sprite;
+                    SpriteState sprites = template.spriteState;
+                    Sprite frame = sprites.selectedSprite;
+                    Sprite face = sprites.highlightedSprite;
+                    image.sprite = face != null ? face : shape.sprite;
                     image.type = shape.type;
                     image.pixelsPerUnitMultiplier = shape.pixelsPerUnitMultiplier;
                     // Darkens the template color by 235/255 while keeping its alpha.
-                    Color clean = shape.color * .92156863f;
-                    clean.a = shape.color.a;
-                    image.color = clean;
+                    Color tint = shape.color * .92156863f;
+                    tint.a = shape.color.a;
+                    image.color = tint;
                     button.transition = Selectable.Transition.SpriteSwap;
                     // Highlighted and selected use the face sprite, so only PresetFocus marks
                     // focus.
-                    pressed.highlightedSprite = pressed.selectedSprite = image.sprite;
-                    button.spriteState = pressed;
-                    button.gameObject.AddComponent<PresetFocus>().Draw(previous);
+                    sprites.highlightedSprite = sprites.selectedSprite = image.sprite;
+                    button.spriteState = sprites;
+                    button.gameObject.AddComponent<PresetFocus>().Draw(frame);
                 }
                 else
                 {
@@ -371,7 +371,7 @@ namespace WorkerPresets
             element.minWidth = element.preferredWidth = 1f;
             // Even slots show the worker icon, matched to the race; odd slots show the working
             // icon.
-            bool name = slot % 2 == 0;
+            bool workerIcon = slot % 2 == 0;
             StyleRed(button, 142);
             TextMeshProUGUI title = button.GetComponentInChildren<TextMeshProUGUI>();
             // Stacked by height: icon 49-94%, title 27-48%, summary 9-27%.
@@ -379,7 +379,7 @@ namespace WorkerPresets
             title.fontSizeMax = 30;
 
             TextMeshProUGUI icon = Label(button.transform);
-            string sprite = !name ? "IconWorking" : RaceManager.Instance.GetRace() == Races.Undead ? "IconWorkerUndead" : "IconWorkerBig";
+            string sprite = !workerIcon ? "IconWorking" : RaceManager.Instance.GetRace() == Races.Undead ? "IconWorkerUndead" : "IconWorkerBig";
             icon.text = $"<sprite name={sprite}>";
             icon.alignment = TextAlignmentOptions.Center;
             icon.fontSize = 54;
@@ -574,10 +574,10 @@ namespace WorkerPresets
                 if (missing > 0) { status += "  |  " + missing + " skipped"; }
                 Text(status).color = Linen;
             }
-            List<string> short_ = new List<string>();
-            if (plan.WorkersShort > 0) { short_.Add(Count(plan.WorkersShort, "worker")); }
-            if (plan.CarriersShort > 0) { short_.Add(Count(plan.CarriersShort, "carrier")); }
-            if (short_.Count > 0) { Text("<sprite name=IconWorking> Short " + string.Join(" and ", short_)).color = Gold; }
+            List<string> shortages = new List<string>();
+            if (plan.WorkersShort > 0) { shortages.Add(Count(plan.WorkersShort, "worker")); }
+            if (plan.CarriersShort > 0) { shortages.Add(Count(plan.CarriersShort, "carrier")); }
+            if (shortages.Count > 0) { Text("<sprite name=IconWorking> Short " + string.Join(" and ", shortages)).color = Gold; }
             // Changed and skipped rows sort first. The sort is stable, so each group keeps plan
             // order.
             Change[] rows = plan.Rows.OrderByDescending(row => row.Changes || row.Building == null).ToArray();
