@@ -22,7 +22,7 @@ namespace WorkerPresets
         private LayoutBook book;
         private int index;
         private Action backAction;
-        private static readonly string[] Names = { "Layout 1", "Layout 2", "Harvest", "Construction", "Supplies", "Recovery" };
+        private static readonly string[] Names = { LayoutBook.FirstDefaultName, LayoutBook.SecondDefaultName, "Harvest", "Construction", "Supplies", "Recovery" };
         private static readonly Color32 Gold = new Color32(255, 226, 149, 255);
         private static readonly Color32 Linen = new Color32(241, 222, 241, 255);
         private static readonly Color32 MutedLabel = new Color32(194, 174, 194, 255);

@@ -108,7 +108,7 @@ internal static class SaveHooks
             // leaves it null.
             reading.Selected = null;
             // The text check skips deserialising saves that hold no presets.
-            if (string.IsNullOrEmpty(__result) || !__result.Contains("\"workerPresetsV1\"")) return;
+            if (string.IsNullOrEmpty(__result) || !__result.Contains("\"" + Key + "\"")) return;
             try { reading.Selected = JsonConvert.DeserializeObject<Envelope>(__result); }
             catch (JsonException) {}
         }
@@ -178,7 +178,7 @@ internal static class SaveHooks
             // e.g. {"runID":"a"} becomes {"runID":"a","workerPresetsV1":{…}}.
             int close = __1.LastIndexOf('}');
             if (close >= 0) __1 = __1.Insert(close,
-                ",\"workerPresetsV1\":" + JsonConvert.SerializeObject(writing));
+                ",\"" + Key + "\":" + JsonConvert.SerializeObject(writing));
         }
     }
 }
